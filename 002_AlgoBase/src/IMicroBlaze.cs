@@ -1,0 +1,7 @@
+namespace AlgoBase
+{
+    public interface IMicroBlaze
+    {
+        byte[] GetByteCode();
+    }
+}
