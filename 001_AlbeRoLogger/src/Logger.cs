@@ -335,7 +335,8 @@ namespace AlbeRo.Logger
 		{
 			// Set this process so that Windows doesn't present the critical-error
 			// message box; failures are returned to the process instead.
-			SetErrorMode((int) ErrorModes.FailCriticalErrors);
+			if (Environment.OSVersion.Platform != PlatformID.Unix)
+				SetErrorMode((int) ErrorModes.FailCriticalErrors);
 		}
 
 		/// <summary>

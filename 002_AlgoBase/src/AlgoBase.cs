@@ -239,13 +239,13 @@ namespace AlgoBase
             NumUserPages = 1;
             AddressCount = 1;
             ChipId = new byte[1] { 00 };
-            IoVoltageLevels = VoltageLevels.DAQ_IO_V_2_5V;
+            IoVoltageLevels = VoltageLevels.V33;
             PartNamesString = "Basic I2C";
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
             DriverFeature = "Basic 25-July-2018 V 0.1.0 ";
             InitTimeoutMs = 3000;
             BusyTimeoutMs = 500;
-            IoVoltageLevels = VoltageLevels.DAQ_IO_V_5_0V;
+            IoVoltageLevels = VoltageLevels.V33;
             PinResourceFilter = new string[] { "EX1", "EX2", "EX3", "EX4", "EX7", "EX8", "EX9", "EX10", "EX11", "EX18&SKIP" };
             JobProcessEnum = JobProgVerifyProcess.ProgrammingVerify;
             JobBceProcessEnum = JobBceProcess.None;

@@ -34,12 +34,14 @@ namespace AlgoPhy
         void MBWriteMemory(uint value, uint address);
         void MBWriteMemory(byte[] buffer, uint startAddress, bool bDebugLog);
         void MBWriteMemory(byte[] buffer, uint startAddress, uint areaSize);
-        uint MBReadMemory(uint address, bool bDebugLog);
+        uint MBReadMemory(uint address, bool bDebugLog = false);
         byte[] MBReadMemory(uint startAddress, uint numBytes);
 
         // UART API
-        void UART_Setup(int baudRate, uint dataFormat);
+        void UART_Setup(int baudRate, uint dataFormat = (uint)UART_DATA_FORMAT.UART_8N1);
         void UART_Write(byte[] data, int length);
+        int UART_Read(byte[] data, int length);
+        int UART_Read(byte[] data, int length, long timeoutMs);
         int UART_Read(byte[] data, int length, long timeoutMs, bool delay);
 
         // Power and voltage API

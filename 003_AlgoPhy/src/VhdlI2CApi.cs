@@ -309,7 +309,8 @@ namespace AlgoPhy
             
             while (length-- > 0)
             {
-                 var data = MBReadMemory(startAddress++);
+                 var data = MBReadMemory(startAddress);
+                startAddress += 4;
                 BitConverter.GetBytes(data).CopyTo(buffer, bufferIndex);
                 bufferIndex+=4;
             }
@@ -466,6 +467,16 @@ namespace AlgoPhy
                     n++;
                 }
             }
+        }
+
+        public int UART_Read(byte[] data, int length)
+        {
+            return UART_Read(data, length, DmaTimeoutMs, true);
+        }
+
+        public int UART_Read(byte[] data, int length, long timeoutMs)
+        {
+            return UART_Read(data, length, timeoutMs, true);
         }
 
         public int UART_Read(byte[] data, int length, long timeoutMs, bool delay)

@@ -31,7 +31,7 @@ namespace AlgoRtcR7Fs
             DeviceMenuName = "R7FS5D97E2A01CFP";
             DevicePackage = "LQFP100";
             AdapterListString = "140101";
-            IoVoltageLevels = VoltageLevels.VoltageLevel3_3V;
+            IoVoltageLevels = VoltageLevels.V33;
             PartNamesString = "R7FS5D97E2A01CFP,R7FS5D97E3A01CFP";
             // Bytes 4-7 = max. baud rate (0x002DC6C0 = 3000000), byte 8 = number of areas, byte 9 = device type
             DevSignature = new byte[] { 0x02, 0xDC, 0x6C, 0x00, 0x00, 0x2D, 0xC6, 0xC0, 0x04, 0x03, 0x00, 0x00 };
@@ -60,7 +60,7 @@ namespace AlgoRtcR7Fs
 
             PinResourceFilter = new string[] { "EX1&SKIP", "EX2", "EX3&SKIP", "EX4&SKIP", "EX7", "EX8", "EX9&SKIP", "EX10&SKIP", "EX11&SKIP", "EX17&SKIP"};
 
-            JobProcessEnum = JobProgVerifyProcess.Program;
+            JobProcessEnum = JobProgVerifyProcess.ProgrammingVerify;
             JobBceProcessEnum = JobBceProcessErase.Erase;
             AlgoVersioning = new AlgoVersioning("MB_2_V01", "1.7.0.0");
             AlgoPerformance = new AlgoPerformance();
