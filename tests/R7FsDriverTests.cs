@@ -96,12 +96,7 @@ public class R7FsDriverTests
     public void EmptySocketIsDetected()
     {
         Assert.False(_driver.DoEmptySocketTest());
-        var empty = new ProgrammerHardware(null);
-        var driver = new Driver();
-        var dut = new Dut(2, empty);
-        driver.InitDut(empty, driver.ConstructHardwareControl(empty), dut, dut);
-        driver.Init();
-        Assert.True(driver.DoEmptySocketTest());
+        Assert.True(new R7FsDriverTests(null)._driver.DoEmptySocketTest());
     }
 
     [Fact]
