@@ -9,7 +9,7 @@ using Xunit;
 
 public class LoggerTests
 {
-    private static string Capture(Action log)
+    internal static string Capture(Action log)
     {
         TextWriter console = Console.Out;
         var output = new StringWriter();

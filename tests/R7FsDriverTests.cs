@@ -125,7 +125,7 @@ public class R7FsDriverTests
     {
         var test = Protected();
         test.EnterMode.PasswordValue = IdCode;
-        test.Start();
+        Assert.DoesNotContain("10 11 12 13", LoggerTests.Capture(test.Start));
 
         var wrong = Protected();
         var error = Assert.Throws<ViperException>(() => wrong.Start());

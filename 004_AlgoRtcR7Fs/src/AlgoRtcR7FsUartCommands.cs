@@ -329,7 +329,7 @@ namespace AlgoRtcR7Fs
             txIdAuth[20] = CalculateChkSum(txIdAuth);  // Update checksum
             txIdAuth[21] = PacketConstants.ETX;// ETX
 
-            WriteBufferToLogFile($"DUT{_parms.DutId} - Write: ID authenticate cmd ", txIdAuth);
+            Logger.Info($"DUT{_parms.DutId} - Write: ID authenticate cmd");
 
             _api.UART_Write(txIdAuth, txIdAuth.Length);
 
