@@ -81,6 +81,10 @@ public class LoggerTests
         Assert.Contains("hello 42", content);
         Assert.Equal(new[] { "Log.txt" }, fileLogger.GetLogFiles().Select(f => f.Name));
         fileLogger.Dispose();
+
+        var noFolder = new FileLogger(logger, Guid.NewGuid().ToString("N"), true);
+        Assert.Empty(noFolder.GetLogFiles());
+        noFolder.Dispose();
     }
 
     [Fact]

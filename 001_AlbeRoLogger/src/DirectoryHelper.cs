@@ -28,12 +28,12 @@ namespace AlbeRo.Logger
 		/// <returns></returns>
 		public static string MakeValidFilename(string name)
 		{
-			foreach (char c in Path.GetInvalidPathChars())
+			foreach (char c in Path.GetInvalidFileNameChars())
 			{
 				name = name.Replace(c, '-');
 			}
 
-			//Workaround: GetInvalidPathChars doesn't cover these.
+			//Workaround: GetInvalidFileNameChars doesn't cover these on every platform.
 			name = name.Replace('?', '-');
 			// Slashes of both kinds are replaced as well, so the result is a single name
 			// component. For example, "logs/run?1" becomes "logs-run-1". A null name throws at the

@@ -120,18 +120,21 @@ namespace AlbeRo.Logger
 			// The Hashtable indexer returns null for an unknown key, and that is what triggers
 			// creation below. Nothing removes entries, so each distinct name keeps its Logger and
 			// dequeue thread for the life of the process.
-			Logger logger = (Logger)instances[name];
-
-			if (logger == null)
+			lock (instances)
 			{
-				logger = new Logger();
+				Logger logger = (Logger)instances[name];
 
-				logger.ClassName = name;
+				if (logger == null)
+				{
+					logger = new Logger();
 
-				instances[name] = logger;
+					logger.ClassName = name;
+
+					instances[name] = logger;
+				}
+
+				return logger;
 			}
-
-			return logger;
 		}
 
 		/// <summary>
@@ -249,7 +252,13 @@ namespace AlbeRo.Logger
 				// messages for this logger.
 				while (messageQueue.Count > 0)
 				{
-					string msg = (string) messageQueue.Dequeue();
+					string msg;
+					lock (messageQueue.SyncRoot)
+					{
+						if (messageQueue.Count == 0)
+							break;
+						msg = (string) messageQueue.Dequeue();
+					}
 
 					FireEvent( new LoggerEventArgs(LoggerEvent.LogMessage, msg) );
 				}
@@ -418,8 +427,9 @@ namespace AlbeRo.Logger
 		public void Dispose()
 		{
 			// A new delegate over the same instance and method compares equal to the one added in
-			// CommonInit, so this removes it. The trim thread keeps running.
+			// CommonInit, so this removes it. The trim thread ends at its next wake.
 			logger.NotifyLoggerEvent -= new LoggerEventHandler(OnNotifyLoggerEvent);
+			_ExitFileLoggerThread = true;
 		}
 
 		/// <summary>
@@ -447,7 +457,7 @@ namespace AlbeRo.Logger
 		public System.IO.FileInfo[] GetLogFiles()
 		{
 			//grab log files for the folder. don't return the lock!
-			System.IO.DirectoryInfo info = new System.IO.DirectoryInfo( System.IO.Path.GetDirectoryName(filePrefix) );
+			System.IO.DirectoryInfo info = fileInfo.Directory;
 			// Matches the prefix's file name followed by anything. For a prefix ending in Log in
 			// append mode, that returns both the live Log.txt and the rotated Log_ files, most
 			// recently written first.
@@ -544,7 +554,7 @@ namespace AlbeRo.Logger
 					PreCheckLog();
 					// Entries are written in queue order, after any marker lines PreCheckLog
 					// added, while the queue's lock is held.
-					lock (queue) 
+					lock (queue.SyncRoot) 
 					{
 						using (System.IO.FileStream fs = new System.IO.FileStream(fileInfo.FullName, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.Read) )
 						{
@@ -582,9 +592,11 @@ namespace AlbeRo.Logger
 				LogToFile("--- New Logfile ---");
 			}
 			
-			// The size check runs at most once per 5000 ms of TickCount. Because lastCheck starts
-			// at 0, the first check happens only once TickCount exceeds 5000.
-			if (System.Environment.TickCount > lastCheck + SIZE_CHECK_PERIOD)
+			// The size check runs at most once per 5000 ms of TickCount, counted as an unsigned
+			// difference so that it holds across TickCount's wrap to negative after about 25 days.
+			// Because lastCheck starts at 0, the first check happens only once TickCount is more
+			// than 5000 past 0.
+			if ((uint)(System.Environment.TickCount - (int)lastCheck) > SIZE_CHECK_PERIOD)
 			{
 				// Refresh re-reads Exists and Length, which FileInfo otherwise keeps from its last
 				// read.
