@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using AlbeRo.Viper.DriverBase.Driver;
 using AlbeRo.Viper.DriverInterface.Driver;
@@ -79,7 +81,7 @@ public class R7FsDriverTests
     }
 
     [Fact]
-    public void ContinuityFailureNamesTheRealPinAndSkippedPinsAreIgnored()
+    public void ContinuityFailureNamesTheRealPinSkippedPinsAreIgnoredAndUnknownPinsRefused()
     {
         _hardware.FailingPins.Add("EX1");   // configured as EX1&SKIP
         _driver.DoContinuityTest();
@@ -90,6 +92,28 @@ public class R7FsDriverTests
         Assert.Contains("DUT 1:EX7 - RXD pin", error.Message);
         Assert.DoesNotContain("EX1", error.Message);
         Assert.Equal(DutState.ContinuityTestFailed, _hardware.Display);
+
+        typeof(FpgaDesign).GetProperty(nameof(FpgaDesign.PinResourceFilter)).SetValue(_driver, new[] { "EX19" });
+        error = Assert.Throws<ViperException>(() => _driver.DoContinuityTest());
+        Assert.Equal(ErrorCodes.ContinuityPinNotFound, error.ErrorCode);
+    }
+
+    private class PassingOperation : IRun
+    {
+        public string Name => "Passing";
+        public bool Validate(Collection<DriverValidationError> errors) => true;
+        public string Put(string cmd) => "ok";
+        public void Run() { }
+    }
+
+    [Fact]
+    public void OperationsAreValidOnlyWhenEveryOneOfThemIs()
+    {
+        var errors = new Collection<DriverValidationError>();
+        var none = new List<IRun>();
+        var passing = new List<IRun> { new PassingOperation() };
+        Assert.True(_driver.ValidateOperations(ref errors, none, passing, passing, none));
+        Assert.False(_driver.ValidateOperations(ref errors, _driver.PreRegionOperations, none, passing, none));
     }
 
     [Fact]

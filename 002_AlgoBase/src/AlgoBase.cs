@@ -374,41 +374,41 @@ namespace AlgoBase
         public bool ValidateOperations(ref Collection<DriverValidationError> errors,
                                             IList<IRun> pre, IList<IRun> preSet2, IList<IRun> post, IList<IRun> postSet2)
         {
-            bool isSuccessful = false;
+            bool isSuccessful = true;
 
             int count = pre.Count;
             for (int i = 0; i < count; i++)
             {
-                if (pre[i].Validate(errors))
+                if (!pre[i].Validate(errors))
                 {
-                    isSuccessful = true;
+                    isSuccessful = false;
                 }
             }
 
             count = preSet2.Count;
             for (int i = 0; i < count; i++)
             {
-                if (preSet2[i].Validate(errors))
+                if (!preSet2[i].Validate(errors))
                 {
-                    isSuccessful = true;
+                    isSuccessful = false;
                 }
             }
 
             count = post.Count;
             for (int i = 0; i < count; i++)
             {
-                if (post[i].Validate(errors))
+                if (!post[i].Validate(errors))
                 {
-                    isSuccessful = true;
+                    isSuccessful = false;
                 }
             }
 
             count = postSet2.Count;
             for (int i = 0; i < count; i++)
             {
-                if (postSet2[i].Validate(errors))
+                if (!postSet2[i].Validate(errors))
                 {
-                    isSuccessful = true;
+                    isSuccessful = false;
                 }
             }
 

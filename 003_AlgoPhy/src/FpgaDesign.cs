@@ -112,22 +112,18 @@ namespace AlgoPhy
                 foreach (string pin in this.PinResourceFilter)
                 {
                     var resultSplit = pin.Split('&');
-                    if (resultSplit.Length > 1)
+                    if (resultSplit.Length > 1 && resultSplit[1].Contains("SKIP"))
                     {
-                        if (resultSplit[1].Contains("SKIP"))
-                        {
-                            Console.WriteLine("   Skip pin: '{0}' for continuity test ", resultSplit[0]);
-                        }
-                        else
-                        {
-                            throw new ViperException(ErrorCodes.ContinuityPinNotFound,
-                                string.Format("Pin '{0}' not found", pin));
-                        }
+                        Console.WriteLine("   Skip pin: '{0}' for continuity test ", resultSplit[0]);
+                    }
+                    else if (Control.PinResources.Any(x => x.PinName == resultSplit[0]))
+                    {
+                        pinResources.Add(Control.PinResources.Find(x => x.PinName == resultSplit[0]));
                     }
                     else
                     {
-                    if (Control.PinResources.Any(x => x.PinName == resultSplit[0]))
-                        pinResources.Add(Control.PinResources.Find(x => x.PinName == resultSplit[0]));
+                        throw new ViperException(ErrorCodes.ContinuityPinNotFound,
+                            string.Format("Pin '{0}' not found", pin));
                     }
                 }
             }
