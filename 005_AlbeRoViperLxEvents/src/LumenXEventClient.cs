@@ -107,7 +107,15 @@ namespace AlbeRo.Viper.LxEvents
             ILumenXEventSource channel = factory.CreateChannel(ea);
             (channel as IDuplexContextChannel).Open();
             string clientIp = GetLocalIPAddressMatching(programmerIp);
-            channel.StartLxEvents(clientIp, _clientId);
+            try
+            {
+                channel.StartLxEvents(clientIp, _clientId);
+            }
+            catch (Exception)
+            {
+                (channel as IDuplexContextChannel).Abort();
+                throw;
+            }
             _channels[programmerIp] = channel;
         }
 

@@ -110,47 +110,53 @@ namespace AlbeRo.Viper.LxEvents
                 EventHandler = callback.EventReceived
             };
 
-            // Check to see if we're already subscribed with the same name and address (happens if the previous 
-            // channel's StopLxEvents wasn't called to close the connection)
-            string key = "";
-            foreach (KeyValuePair<string, SubscriberInfo> kv in _subscribers)
+            lock (_subscribers)
             {
-                if (kv.Value.IpAddress == info.IpAddress && kv.Value.Identifier == info.Identifier)
+                // Check to see if we're already subscribed with the same name and address (happens if the previous 
+                // channel's StopLxEvents wasn't called to close the connection)
+                string key = "";
+                foreach (KeyValuePair<string, SubscriberInfo> kv in _subscribers)
                 {
-                    key = kv.Key;
+                    if (kv.Value.IpAddress == info.IpAddress && kv.Value.Identifier == info.Identifier)
+                    {
+                        key = kv.Key;
+                    }
                 }
+
+                // If we have, remove the old subscriber info for that connection
+                SubscriberInfo prior_info;
+                if (_subscribers.TryGetValue(key, out prior_info))
+                {
+                    _logger.Warn($"Host {prior_info.IpAddress} (client \"{prior_info.Identifier}\") was already subscribed " +
+                        $"at session ID {key}. Removing the subscription.");
+                    _subscribers.Remove(key);
+                }
+
+                // Add the new subscriber info to the dict using the service-assigned session ID as the unique identifier
+                _subscribers[OperationContext.Current.SessionId] = info;
+
+                _logger.Info($"Subscribing host {clientIp} (client \"{clientId}\") as session ID " +
+                    $"{OperationContext.Current.SessionId}");
             }
-
-            // If we have, remove the old subscriber info for that connection
-            SubscriberInfo prior_info;
-            if (_subscribers.TryGetValue(key, out prior_info))
-            {
-                _logger.Warn($"Host {prior_info.IpAddress} (client \"{prior_info.Identifier}\") was already subscribed " +
-                    $"at session ID {key}. Removing the subscription.");
-                _subscribers.Remove(key);
-            }
-
-            // Add the new subscriber info to the dict using the service-assigned session ID as the unique identifier
-            _subscribers[OperationContext.Current.SessionId] = info;
-
-            _logger.Info($"Subscribing host {clientIp} (client \"{clientId}\") as session ID " +
-                $"{OperationContext.Current.SessionId}");
         }
 
         public void StopLxEvents()
         {
-            // Check to see if the call failed because the client is already unsubscribed
-            SubscriberInfo info;
-            if (_subscribers.TryGetValue(OperationContext.Current.SessionId, out info))
+            lock (_subscribers)
             {
-                _logger.Info($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                    $"{OperationContext.Current.SessionId} has unsubscribed.");
-                _subscribers.Remove(OperationContext.Current.SessionId);
-            }
-            else
-            {
-                _logger.Warn($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                        $"{OperationContext.Current.SessionId} had already unsubscribed!");
+                // Check to see if the call failed because the client is already unsubscribed
+                SubscriberInfo info;
+                if (_subscribers.TryGetValue(OperationContext.Current.SessionId, out info))
+                {
+                    _logger.Info($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                        $"{OperationContext.Current.SessionId} has unsubscribed.");
+                    _subscribers.Remove(OperationContext.Current.SessionId);
+                }
+                else
+                {
+                    _logger.Warn($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                            $"{OperationContext.Current.SessionId} had already unsubscribed!");
+                }
             }
         }
 
@@ -162,46 +168,49 @@ namespace AlbeRo.Viper.LxEvents
         /// <param name="e"></param>
         public void SendEvent(LumenXEvent e)
         {
-            // Increment the package number and add the source IP
-            e.EventSequenceNumber = ++_eventSequenceNumber;
-            e.EventSourceIP = _selfIp;
-
-            // Iterate over the subscribers and send the event; removing the subcriber if there's a problem
-            foreach (string key in _subscribers.Keys.ToList())
+            lock (_subscribers)
             {
-                if (_subscribers.TryGetValue(key, out SubscriberInfo info))
+                // Increment the package number and add the source IP
+                e.EventSequenceNumber = ++_eventSequenceNumber;
+                e.EventSourceIP = _selfIp;
+
+                // Iterate over the subscribers and send the event; removing the subcriber if there's a problem
+                foreach (string key in _subscribers.Keys.ToList())
                 {
-                    Action<LumenXEvent> callback = info.EventHandler;
-                    try
+                    if (_subscribers.TryGetValue(key, out SubscriberInfo info))
                     {
-                        callback(e);
-                    }
-                    catch (TimeoutException tox)
-                    {
-                        _logger.Warn($"Connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                            $"{key} has timed out.");
-                        _subscribers.Remove(key);
-                    }
-                    catch (CommunicationException ex)
-                    {
-                        _logger.Warn($"Error in connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                            $"{key}.");
-                        _subscribers.Remove(key);
-                    }
-                    catch (ObjectDisposedException ode)
-                    {
-                        _logger.Debug($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                            $"{key} exited without shutting down properly. Removing dangling subscription.");
-                        _subscribers.Remove(key);
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error($"Unexpected error in connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
-                            $"{key}!");
-                        _logger.Error(ex.GetType().FullName);
-                        _logger.Error(ex.Message);
-                        _logger.Error(ex.StackTrace);
-                        _subscribers.Remove(key);
+                        Action<LumenXEvent> callback = info.EventHandler;
+                        try
+                        {
+                            callback(e);
+                        }
+                        catch (TimeoutException tox)
+                        {
+                            _logger.Warn($"Connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                                $"{key} has timed out.");
+                            _subscribers.Remove(key);
+                        }
+                        catch (CommunicationException ex)
+                        {
+                            _logger.Warn($"Error in connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                                $"{key}.");
+                            _subscribers.Remove(key);
+                        }
+                        catch (ObjectDisposedException ode)
+                        {
+                            _logger.Debug($"Host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                                $"{key} exited without shutting down properly. Removing dangling subscription.");
+                            _subscribers.Remove(key);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.Error($"Unexpected error in connection to host {info.IpAddress} (client \"{info.Identifier}\") at session ID " +
+                                $"{key}!");
+                            _logger.Error(ex.GetType().FullName);
+                            _logger.Error(ex.Message);
+                            _logger.Error(ex.StackTrace);
+                            _subscribers.Remove(key);
+                        }
                     }
                 }
             }
