@@ -38,16 +38,15 @@ namespace AlbeRo.Logger
 			}
 			try
 			{
-				var numChunks = 0;
+				var sentLength = 0;
 				// Package has issue with message size > 256 chars.
 				// https://github.com/mono/mono/issues/3967
-				while (numChunks < message.Length)
+				while (sentLength < message.Length)
 				{
-					// numChunks counts the characters already sent. A 600-character message goes
-					// out as pieces of 256, 256 and 88.
-					var chuckSize = (message.Length-numChunks) <= 256 ? (message.Length-numChunks) : 256;
-					Syscall.syslog(SyslogFacility.LOG_USER, level, message.Substring(numChunks, chuckSize));
-					numChunks += chuckSize;
+					// A 600-character message goes out as pieces of 256, 256 and 88.
+					var chunkSize = (message.Length-sentLength) <= 256 ? (message.Length-sentLength) : 256;
+					Syscall.syslog(SyslogFacility.LOG_USER, level, message.Substring(sentLength, chunkSize));
+					sentLength += chunkSize;
 				}
 
 				// Also write to the console.

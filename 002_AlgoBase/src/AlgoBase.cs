@@ -331,21 +331,21 @@ namespace AlgoBase
 
         public List<UInt32> CreateAdapterListFromAdapterString(string adapterListString)
         {
-            string[] individidualAdapterId = new string[0];
+            string[] individualAdapterIds = new string[0];
 
             if (!string.IsNullOrEmpty(adapterListString))
             {
-                individidualAdapterId = adapterListString.Split(',');
+                individualAdapterIds = adapterListString.Split(',');
             }
 
             List<UInt32> _adapterIds = new List<uint>();
 
-            int count = individidualAdapterId.Length;
+            int count = individualAdapterIds.Length;
             for (int i = 0; i < count; i++)
             {
-                if (individidualAdapterId[i].Length == 6 && individidualAdapterId[i].All(char.IsDigit))
+                if (individualAdapterIds[i].Length == 6 && individualAdapterIds[i].All(char.IsDigit))
                 {
-                    UInt32 adapterId = Convert.ToUInt32(individidualAdapterId[i], 10);
+                    UInt32 adapterId = Convert.ToUInt32(individualAdapterIds[i], 10);
                     _adapterIds.Add(adapterId);
                 }
             }
@@ -354,19 +354,19 @@ namespace AlgoBase
 
         public List<string> CreatePartNamesListFromPartNamesString(string partNamesString)
         {
-            string[] individidualPartNames = new string[0];
+            string[] individualPartNames = new string[0];
 
             if (!string.IsNullOrEmpty(partNamesString))
             {
-                individidualPartNames = partNamesString.Split(',');
+                individualPartNames = partNamesString.Split(',');
             }
 
             List<string> _partNames = new List<string>();
 
-            int count = individidualPartNames.Length;
+            int count = individualPartNames.Length;
             for (int i = 0; i < count; i++)
             {
-                _partNames.Add(individidualPartNames[i]);
+                _partNames.Add(individualPartNames[i]);
             }
             return _partNames;
         }
@@ -504,9 +504,9 @@ namespace AlgoBase
             return response;
         }
 
-        public ulong CalculateDriverId(uint deviceId, uint version, uint algoTversion, uint algoFlavour)
+        public ulong CalculateDriverId(uint deviceId, uint version, uint algoTypeVersion, uint algoFlavour)
         {
-            return ((ulong)deviceId << 40) + ((ulong)version << 32) + ((ulong)algoTversion << 20) + ((ulong)algoFlavour << 8);
+            return ((ulong)deviceId << 40) + ((ulong)version << 32) + ((ulong)algoTypeVersion << 20) + ((ulong)algoFlavour << 8);
         }
     }
 }

@@ -162,62 +162,62 @@ namespace AlgoRtcR7Fs
 
             // Get User Code Flash Parameters
             byte areaId = 0;
-            long baseAress = Parameters.GetAreaParameter(areaId, 1);
-            ulong rangeCode = Parameters.GetAreaParameter(areaId, 5);
-            long erasSize = Parameters.GetAreaParameter(areaId, 13);
-            long blockSize = erasSize;
-            long slotCount = ((long)rangeCode - baseAress + 1) / erasSize;
+            long baseAddress = Parameters.GetAreaParameter(areaId, 1);
+            ulong endAddress = Parameters.GetAreaParameter(areaId, 5);
+            long eraseSize = Parameters.GetAreaParameter(areaId, 13);
+            long blockSize = eraseSize;
+            long slotCount = ((long)endAddress - baseAddress + 1) / eraseSize;
             IDictionary<string, string> props = new Dictionary<string, string>();
             props.Add("IsDataAlgoBound", "true");
 
             // MEMORY REGION IN CHIP - USER Code Flash
-            UserCodeFlash0 = new MemoryRegionV4("User Code Flash Memory", slotCount, erasSize, 0, 0xFF, blockSize, false, baseAress, props);
+            UserCodeFlash0 = new MemoryRegionV4("User Code Flash Memory", slotCount, eraseSize, 0, 0xFF, blockSize, false, baseAddress, props);
             MemoryRegions.Add(UserCodeFlash0);
 
             // MEMORY REGION IN CHIP - USER Code Flash #2 (AREA 1)
             areaId += 1;
             if (Parameters.DevSignature[9] != 2)
             {
-                baseAress = Parameters.GetAreaParameter(areaId, 1);
-                rangeCode = Parameters.GetAreaParameter(areaId, 5);
-                slotCount = ((long)rangeCode - baseAress + 1) / erasSize;
-                UserCodeFlash1 = new MemoryRegionV4("User Code Flash Memory - Part 2", slotCount, erasSize, 0, 0xFF, blockSize, false, baseAress, props);
+                baseAddress = Parameters.GetAreaParameter(areaId, 1);
+                endAddress = Parameters.GetAreaParameter(areaId, 5);
+                slotCount = ((long)endAddress - baseAddress + 1) / eraseSize;
+                UserCodeFlash1 = new MemoryRegionV4("User Code Flash Memory - Part 2", slotCount, eraseSize, 0, 0xFF, blockSize, false, baseAddress, props);
                 MemoryRegions.Add(UserCodeFlash1);
                 areaId += 1;
             }
 
             // MEMORY REGION IN CHIP - USER Data Flash
-            baseAress = Parameters.GetAreaParameter(areaId, 1);
-            rangeCode = Parameters.GetAreaParameter(areaId, 5);
+            baseAddress = Parameters.GetAreaParameter(areaId, 1);
+            endAddress = Parameters.GetAreaParameter(areaId, 5);
             long dataEraseSize = Parameters.GetAreaParameter(areaId, 13);
-            slotCount = ((long)rangeCode - baseAress + 1)/dataEraseSize;
+            slotCount = ((long)endAddress - baseAddress + 1)/dataEraseSize;
             IDictionary<string, string> props1 = new Dictionary<string, string>();
             props1.Add("IsDataAlgoBound", "true");
-            UserDataFlash = new MemoryRegionV4("User Data Flash Memory", slotCount, dataEraseSize, 0, 0xFF, dataEraseSize, false, baseAress, props1);
+            UserDataFlash = new MemoryRegionV4("User Data Flash Memory", slotCount, dataEraseSize, 0, 0xFF, dataEraseSize, false, baseAddress, props1);
             MemoryRegions.Add(UserDataFlash);
 
             // MEMORY REGION IN CHIP - User Configuration
             areaId += 1;
-            baseAress = Parameters.GetAreaParameter(areaId, 1);
-            rangeCode = Parameters.GetAreaParameter(areaId, 5);
+            baseAddress = Parameters.GetAreaParameter(areaId, 1);
+            endAddress = Parameters.GetAreaParameter(areaId, 5);
             long configEraseSize = Parameters.GetAreaParameter(areaId, 13);
-            slotCount = ((long)rangeCode - baseAress + 1) / configEraseSize;
+            slotCount = ((long)endAddress - baseAddress + 1) / configEraseSize;
             IDictionary<string, string> props2 = new Dictionary<string, string>();
             props2.Add("IsDataAlgoBound", "true");
-            ConfigArea = new MemoryRegionV4("Flash Configuration area", slotCount, configEraseSize, 0, 0xFF, configEraseSize, false, baseAress, props2);
+            ConfigArea = new MemoryRegionV4("Flash Configuration area", slotCount, configEraseSize, 0, 0xFF, configEraseSize, false, baseAddress, props2);
             MemoryRegions.Add(ConfigArea);
 
             // Operations on USER Code Flash
-            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsWriteOperation(FpgaApi, Parameters, erasSize));
-            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsReadOperation(FpgaApi, Parameters, erasSize));
-            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsVerifyOperation(FpgaApi, Parameters, erasSize));
+            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsWriteOperation(FpgaApi, Parameters, eraseSize));
+            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsReadOperation(FpgaApi, Parameters, eraseSize));
+            ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsVerifyOperation(FpgaApi, Parameters, eraseSize));
 
             if (Parameters.DevSignature[9] != 2)
             {
                 // Operations on USER Code Flash #2
-                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsWriteOperation(FpgaApi, Parameters, erasSize));
-                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsReadOperation(FpgaApi, Parameters, erasSize));
-                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsVerifyOperation(FpgaApi, Parameters, erasSize));
+                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsWriteOperation(FpgaApi, Parameters, eraseSize));
+                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsReadOperation(FpgaApi, Parameters, eraseSize));
+                ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsVerifyOperation(FpgaApi, Parameters, eraseSize));
             }
 
             // Operations on USER Data Flash

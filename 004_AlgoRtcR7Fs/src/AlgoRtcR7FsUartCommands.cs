@@ -397,9 +397,9 @@ namespace AlgoRtcR7Fs
             byte[] txEraseCmd = new byte[14];
 
             uint startAddress = _parms.GetAreaParameter(areaNr, AreaConstants.SAD_OFFSET);
-            uint eraseAddress = _parms.GetAreaParameter(areaNr, AreaConstants.EAD_OFFSET);
+            uint endAddress = _parms.GetAreaParameter(areaNr, AreaConstants.EAD_OFFSET);
 
-            Logger.Info($"   DUT{_parms.DutId}  ****   UART Erase:  StartAddress:{startAddress:X8}, EndAddress:{eraseAddress:X8}");
+            Logger.Info($"   DUT{_parms.DutId}  ****   UART Erase:  StartAddress:{startAddress:X8}, EndAddress:{endAddress:X8}");
 
             txEraseCmd[0] = PacketConstants.SOH; // SOD
             txEraseCmd[1] = 0x00;
@@ -409,10 +409,10 @@ namespace AlgoRtcR7Fs
             txEraseCmd[5] = (byte)(startAddress >> 16);
             txEraseCmd[6] = (byte)(startAddress >> 8);
             txEraseCmd[7] = (byte)(startAddress);
-            txEraseCmd[8] = (byte)(eraseAddress >> 24);
-            txEraseCmd[9] = (byte)(eraseAddress >> 16);
-            txEraseCmd[10] = (byte)(eraseAddress >> 8);
-            txEraseCmd[11] = (byte)(eraseAddress);
+            txEraseCmd[8] = (byte)(endAddress >> 24);
+            txEraseCmd[9] = (byte)(endAddress >> 16);
+            txEraseCmd[10] = (byte)(endAddress >> 8);
+            txEraseCmd[11] = (byte)(endAddress);
             txEraseCmd[12] = CalculateChkSum(txEraseCmd);  // Update checksum
             txEraseCmd[13] = PacketConstants.ETX;// ETX
 
@@ -454,15 +454,15 @@ namespace AlgoRtcR7Fs
 
             if (num != 0)
             {
-                long strangeAddresss = startAddress + writeIndex - packetSize;
-                long strangeAddresssEnd = startAddress + writeIndex - 1;
+                long failedAddress = startAddress + writeIndex - packetSize;
+                long failedAddressEnd = startAddress + writeIndex - 1;
                 if (num == -1)
                 {
-                    throw new ViperException(ErrorCodes.algo_uart_prog_fail, $"Write command driver failed  in address range: {strangeAddresss:X8}-{strangeAddresssEnd:X8}. ");
+                    throw new ViperException(ErrorCodes.algo_uart_prog_fail, $"Write command driver failed  in address range: {failedAddress:X8}-{failedAddressEnd:X8}. ");
                 }
                 else
                 {
-                    throw new ViperException(ErrorCodes.algo_uart_prog_fail, $"Write command failed in address range {strangeAddresss:X8}-{strangeAddresssEnd:X8}. Status code {num:X2} ({Enum.GetName(typeof(R7FSxStatusCode), num)}) ");
+                    throw new ViperException(ErrorCodes.algo_uart_prog_fail, $"Write command failed in address range {failedAddress:X8}-{failedAddressEnd:X8}. Status code {num:X2} ({Enum.GetName(typeof(R7FSxStatusCode), num)}) ");
                 }
 
             }
