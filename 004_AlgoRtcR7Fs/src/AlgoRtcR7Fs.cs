@@ -162,9 +162,9 @@ namespace AlgoRtcR7Fs
 
             // Get User Code Flash Parameters
             byte areaId = 0;
-            long baseAddress = Parameters.GetAreaParameter(areaId, 1);
-            ulong endAddress = Parameters.GetAreaParameter(areaId, 5);
-            long eraseSize = Parameters.GetAreaParameter(areaId, 13);
+            long baseAddress = Parameters.GetAreaParameter(areaId, AreaConstants.SAD_OFFSET);
+            ulong endAddress = Parameters.GetAreaParameter(areaId, AreaConstants.EAD_OFFSET);
+            long eraseSize = Parameters.GetAreaParameter(areaId, AreaConstants.WAU_OFFSET);
             long blockSize = eraseSize;
             long slotCount = ((long)endAddress - baseAddress + 1) / eraseSize;
             IDictionary<string, string> props = new Dictionary<string, string>();
@@ -176,10 +176,10 @@ namespace AlgoRtcR7Fs
 
             // MEMORY REGION IN CHIP - USER Code Flash #2 (AREA 1)
             areaId += 1;
-            if (Parameters.DevSignature[9] != 2)
+            if (Parameters.DevSignature[SignatureConstants.TypOffset] != (byte)SynergyFamily.S1Series)
             {
-                baseAddress = Parameters.GetAreaParameter(areaId, 1);
-                endAddress = Parameters.GetAreaParameter(areaId, 5);
+                baseAddress = Parameters.GetAreaParameter(areaId, AreaConstants.SAD_OFFSET);
+                endAddress = Parameters.GetAreaParameter(areaId, AreaConstants.EAD_OFFSET);
                 slotCount = ((long)endAddress - baseAddress + 1) / eraseSize;
                 UserCodeFlash1 = new MemoryRegionV4("User Code Flash Memory - Part 2", slotCount, eraseSize, 0, 0xFF, blockSize, false, baseAddress, props);
                 MemoryRegions.Add(UserCodeFlash1);
@@ -187,9 +187,9 @@ namespace AlgoRtcR7Fs
             }
 
             // MEMORY REGION IN CHIP - USER Data Flash
-            baseAddress = Parameters.GetAreaParameter(areaId, 1);
-            endAddress = Parameters.GetAreaParameter(areaId, 5);
-            long dataEraseSize = Parameters.GetAreaParameter(areaId, 13);
+            baseAddress = Parameters.GetAreaParameter(areaId, AreaConstants.SAD_OFFSET);
+            endAddress = Parameters.GetAreaParameter(areaId, AreaConstants.EAD_OFFSET);
+            long dataEraseSize = Parameters.GetAreaParameter(areaId, AreaConstants.WAU_OFFSET);
             slotCount = ((long)endAddress - baseAddress + 1)/dataEraseSize;
             IDictionary<string, string> props1 = new Dictionary<string, string>();
             props1.Add("IsDataAlgoBound", "true");
@@ -198,9 +198,9 @@ namespace AlgoRtcR7Fs
 
             // MEMORY REGION IN CHIP - User Configuration
             areaId += 1;
-            baseAddress = Parameters.GetAreaParameter(areaId, 1);
-            endAddress = Parameters.GetAreaParameter(areaId, 5);
-            long configEraseSize = Parameters.GetAreaParameter(areaId, 13);
+            baseAddress = Parameters.GetAreaParameter(areaId, AreaConstants.SAD_OFFSET);
+            endAddress = Parameters.GetAreaParameter(areaId, AreaConstants.EAD_OFFSET);
+            long configEraseSize = Parameters.GetAreaParameter(areaId, AreaConstants.WAU_OFFSET);
             slotCount = ((long)endAddress - baseAddress + 1) / configEraseSize;
             IDictionary<string, string> props2 = new Dictionary<string, string>();
             props2.Add("IsDataAlgoBound", "true");
@@ -212,7 +212,7 @@ namespace AlgoRtcR7Fs
             ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsReadOperation(FpgaApi, Parameters, eraseSize));
             ((MemoryRegionV3)UserCodeFlash0).Operations.Add(new AlgoRtcR7FsVerifyOperation(FpgaApi, Parameters, eraseSize));
 
-            if (Parameters.DevSignature[9] != 2)
+            if (Parameters.DevSignature[SignatureConstants.TypOffset] != (byte)SynergyFamily.S1Series)
             {
                 // Operations on USER Code Flash #2
                 ((MemoryRegionV3)UserCodeFlash1).Operations.Add(new AlgoRtcR7FsWriteOperation(FpgaApi, Parameters, eraseSize));
@@ -238,13 +238,13 @@ namespace AlgoRtcR7Fs
 
         public override bool DoContinuityTest()
         {
-            return (Parameters.DevSignature[9] == 2) ? false : base.DoContinuityTest();
+            return (Parameters.DevSignature[SignatureConstants.TypOffset] == (byte)SynergyFamily.S1Series) ? false : base.DoContinuityTest();
         }
 
 
         public override bool DoEmptySocketTest()
         {
-            if ( Parameters.DevSignature[9] != 2)
+            if ( Parameters.DevSignature[SignatureConstants.TypOffset] != (byte)SynergyFamily.S1Series)
                 return base.DoEmptySocketTest();
 
             AlgoRtcR7FsUartCommands commands = new AlgoRtcR7FsUartCommands(FpgaApi, Parameters);

@@ -59,10 +59,10 @@ namespace AlgoRtcR7Fs
                     return;
 
                 System.Console.WriteLine("DUT{0} - Erase Synergy Flash ", _parms.DutId);
-                for (slotId = 0; slotId < _parms.DevSignature[8]; slotId++)
+                for (slotId = 0; slotId < _parms.DevSignature[SignatureConstants.NoaOffset]; slotId++)
                 {
                     // If Area_ProgramMax is not 0 then the area is to be erased
-                    if (_parms.GetAreaParameter(slotId, 9) != 0)
+                    if (_parms.GetAreaParameter(slotId, AreaConstants.EAU_OFFSET) != 0)
                     {
                         _r7FSxUartCommands.EraseArea(slotId);
                     }

@@ -79,27 +79,27 @@ namespace AlgoRtcR7Fs
                                  ((UInt32)deviceInfoAry[5] << 16) |
                                  ((UInt32)deviceInfoAry[6] << 8) |
                                  deviceInfoAry[7];
-            Byte deviceType = deviceInfoAry[9];
+            Byte deviceType = deviceInfoAry[SignatureConstants.TypOffset];
             Array.Copy(deviceInfoAry, 10, mcuMemSize, 0, 2);
 
             // Compare Device-Type
-            if (_parms.DevSignature[9] != deviceType)
+            if (_parms.DevSignature[SignatureConstants.TypOffset] != deviceType)
             {
                 _r7FSxUartCommands.ShowErrorMessage(deviceInfoAry, _parms.DevSignature, false);
                 throw new ViperException(ErrorCodes.InvalidPackageOrDevice, " Device Signature error: Type mismatch.");
             }
 
             // Compare Areas in Device
-            if (_parms.DevSignature[8] != deviceInfoAry[8])
+            if (_parms.DevSignature[SignatureConstants.NoaOffset] != deviceInfoAry[SignatureConstants.NoaOffset])
             {
                 _r7FSxUartCommands.ShowErrorMessage(deviceInfoAry, _parms.DevSignature, false);
                 throw new ViperException(ErrorCodes.InvalidPackageOrDevice, " Device Signature error: Area# mismatch.");
             }
 
             // Compare Device-Information
-            if (deviceType == _parms.DevSignature[9])
+            if (deviceType == _parms.DevSignature[SignatureConstants.TypOffset])
             {
-                int numOfArea = deviceInfoAry[8];
+                int numOfArea = deviceInfoAry[SignatureConstants.NoaOffset];
                 Logger.Info(String.Format("DUT{0} - Device Type: {1}, max. Baudrate: {2} ", _parms.DutId, Enum.GetName(typeof(SynergyFamily), deviceType), baudRateVal));
 
                 // Compare AREA info from devices with AREA info from user

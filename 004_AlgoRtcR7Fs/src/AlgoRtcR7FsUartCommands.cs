@@ -172,7 +172,7 @@ namespace AlgoRtcR7Fs
 
             var rxDataPacket = new byte[packetSize + 6];
 
-            int rxNumBytes = _api.UART_Read(rxDataPacket, (int)packetSize + 6, 3000);
+            int rxNumBytes = _api.UART_Read(rxDataPacket, (int)packetSize + 6, (long)TimeOuts.TIMEOUT_3S);
 
             if (rxNumBytes > 6 && rxNumBytes < (packetSize + 7))
             {
@@ -253,15 +253,15 @@ namespace AlgoRtcR7Fs
         /// </summary>
         public void Inquiry(byte[] status = null)
         {
-            byte[] rxExpected = new byte[7] { PacketConstants.SOD, 0x00, 0x02, (byte)FlashCommand.Inquiry, 0x00, 0xFE, PacketConstants.ETX };
-            byte[] tx_buffer = new byte[6] { 0x01, 0x00, 0x01, 0x00, 0xFF, PacketConstants.ETX };
-            byte[] rx_buffer = new byte[7];
+            byte[] rxExpected = new byte[PacketConstants.STATUS_FRAME_LENGTH] { PacketConstants.SOD, 0x00, 0x02, (byte)FlashCommand.Inquiry, 0x00, 0xFE, PacketConstants.ETX };
+            byte[] tx_buffer = new byte[6] { PacketConstants.SOH, 0x00, 0x01, 0x00, 0xFF, PacketConstants.ETX };
+            byte[] rx_buffer = new byte[PacketConstants.STATUS_FRAME_LENGTH];
 
             tx_buffer[4] = CalculateChkSum(tx_buffer);  // Update checksum
 
             _api.UART_Write(tx_buffer, tx_buffer.Length);
 
-            int rxNumBytes = _api.UART_Read(rx_buffer, 7);
+            int rxNumBytes = _api.UART_Read(rx_buffer, PacketConstants.STATUS_FRAME_LENGTH);
 
             WriteBufferToLogFile($"DUT{_parms.DutId} - Inquiry Result packet ({rxNumBytes} bytes):", rx_buffer);
 
@@ -298,7 +298,7 @@ namespace AlgoRtcR7Fs
             // Set new baud rate in MCU
             _api.UART_Write(txCommand, txCommand.Length);
 
-            ReceiveStatus(FlashCommand.BaudSet, ErrorCodes.algo_uart_read_fail, 100);
+            ReceiveStatus(FlashCommand.BaudSet, ErrorCodes.algo_uart_read_fail, (long)TimeOuts.TIMEOUT_100MS);
 
             //Now change the baud rate of the host. Ensure timing is within +-5%.
             //After sending the command for changing the bit rate, prepare and input the bit rate to be used during the flash memory programming.
@@ -333,7 +333,7 @@ namespace AlgoRtcR7Fs
 
             _api.UART_Write(txIdAuth, txIdAuth.Length);
 
-            ReceiveStatus(FlashCommand.IdAuth, ErrorCodes.algo_uart_read_fail, 100000);
+            ReceiveStatus(FlashCommand.IdAuth, ErrorCodes.algo_uart_read_fail, (long)TimeOuts.TIMEOUT_100S);
         }
 
         public void RequestDeviceSignature(byte[] buffer)
@@ -358,7 +358,7 @@ namespace AlgoRtcR7Fs
             }
 
             WriteBufferToLogFile($"DUT{_parms.DutId} - Signature packet ({rxNumBytes} bytes): ", rxSignData);
-            if (rxSignData[3] == 0x3A)
+            if (rxSignData[3] == (byte)FlashCommand.Signature)
             {
                 Array.Copy(rxSignData, 4, buffer, 0, 12);  // Copy 12 bytes of signal
             }
@@ -386,7 +386,7 @@ namespace AlgoRtcR7Fs
             }
 
             WriteBufferToLogFile($"DUT{_parms.DutId} - Area{areaNr} Info packet ({rxNumBytes} bytes): ", rxAreaData);
-            if (rxAreaData[3] == 0x3B)
+            if (rxAreaData[3] == (byte)FlashCommand.AreaInfo)
             {
                 Array.Copy(rxAreaData, 4, buffer, 0, 17);  // Copy 17 bytes for one area
             }
@@ -418,7 +418,7 @@ namespace AlgoRtcR7Fs
 
             _api.UART_Write(txEraseCmd, txEraseCmd.Length);
 
-            ReceiveStatus(FlashCommand.Erase, ErrorCodes.algo_uart_read_fail, 100000);
+            ReceiveStatus(FlashCommand.Erase, ErrorCodes.algo_uart_read_fail, (long)TimeOuts.TIMEOUT_100S);
 
         }
 
@@ -429,7 +429,7 @@ namespace AlgoRtcR7Fs
             int num = 0;
 
             SendRwCommand(FlashCommand.Write, startAddress, areaSize);
-            ReceiveStatus(FlashCommand.Write, ErrorCodes.algo_uart_prog_fail, 100);
+            ReceiveStatus(FlashCommand.Write, ErrorCodes.algo_uart_prog_fail, (long)TimeOuts.TIMEOUT_100MS);
 
             long packetSize = 0;
             long writeIndex = 0;

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using AlgoBase;
 using AlgoPhy;
+using AlgoRtcR7Fs;
 
 namespace AlgoUartDesignSynergy
 {
@@ -65,8 +66,8 @@ namespace AlgoUartDesignSynergy
             if (!_statusPending)
                 return 0;
             _statusPending = false;
-            var frame = new byte[7];
-            if (_api.UART_Read(frame, frame.Length) != frame.Length || frame[0] != 0x81 || frame[6] != 0x03)
+            var frame = new byte[PacketConstants.STATUS_FRAME_LENGTH];
+            if (_api.UART_Read(frame, frame.Length) != frame.Length || frame[0] != PacketConstants.SOD || frame[6] != PacketConstants.ETX)
                 return -1;
             return frame[4];
         }
