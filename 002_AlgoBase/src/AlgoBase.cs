@@ -230,7 +230,7 @@ namespace AlgoBase
             AlgoFlavor = 0;
             DeviceId = 0x7B7F;
             MemorySize = "64-kbit";
-            Manufacturer = new DeviceManufacturer("Northwind Devices", "DIO", (ushort)0x70);
+            Manufacturer = new DeviceManufacturer("Northwind Devices", "DIO", 0x70);
             Keywords = "Dummy Micro Algo - Algo Version 3";
             DeviceMenuName = "Base Micro Blaze Algo";
             DevicePackage = "LQFP100";

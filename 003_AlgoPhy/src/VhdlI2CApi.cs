@@ -144,7 +144,7 @@ namespace AlgoPhy
             Logger.Info(" *****  VhdlI2CApi BRAM filled with pattern. ");
 
             //Read and verify
-            pattern = (uint)0x12345678;
+            pattern = 0x12345678;
             for (uint n = 0; n < bufSize; n += 4)
             {
                var actual = MBReadMemory(n);
@@ -366,10 +366,10 @@ namespace AlgoPhy
                 _RegUartMCR.Write(0x40);
 
                 DivA = (uint)(fDiv * 2);
-                DivB = (uint)DivA / 2;
+                DivB = DivA / 2;
                 DivTotal = DivB + (uint)(DivA % 2);
 
-                actDiv = (uint)(LOBYTE(DivB) | ((uint)LOBYTE(DivTotal) << 8));
+                actDiv = LOBYTE(DivB) | ((uint)LOBYTE(DivTotal) << 8);
                 fActBaud = UART_BASE_CLK / ((DivB + DivTotal) / (float)2 + 1);
             }
             else
@@ -389,7 +389,7 @@ namespace AlgoPhy
             uint RegVal;
             float fDeltaBaud;
 
-            fScale = fActBaud / (float)baudRate;
+            fScale = fActBaud / baudRate;
 
             Corr = (uint)Math.Round(512 * (1 - 1 / fScale));
             if (Corr > 0xff)
@@ -404,11 +404,11 @@ namespace AlgoPhy
             fActBaud *= (1 - ((float)Corr / 512));
 
             // Calculate error
-            fDeltaBaud = (100 * (fActBaud - (float)baudRate) / (float)baudRate);
+            fDeltaBaud = (100 * (fActBaud - baudRate) / baudRate);
 
             Logger.Info("UARTInit: baudrate={0}Hz Error={1}{2:F5}%",
                          fActBaud,
-                         fDeltaBaud < 0 ? (char)32 : (char)'+',
+                         fDeltaBaud < 0 ? ' ' : '+',
                          fDeltaBaud);
 
             // Write Corr
@@ -419,8 +419,8 @@ namespace AlgoPhy
             
             // Setup
             _RegUartLCR.Write(128); // EnableDiv access
-            _RegUartTHR.Write((uint)LOBYTE(actDiv));
-            _RegUartIER.Write((uint)HIBYTE(actDiv));
+            _RegUartTHR.Write(LOBYTE(actDiv));
+            _RegUartIER.Write(HIBYTE(actDiv));
             _RegUartLCR.Write(0x00); // Access RBR/THR and IER
             _RegUartLCR.Write(128); // EnableDiv access
             _RegUartFCR.Write(0x20); // FIFO Mode
@@ -429,7 +429,7 @@ namespace AlgoPhy
             // Set Data Format
             // Default : UART_8N1 /* 8 bits data, 1 stop bit, no parity */
 
-            _RegUartLCR.Write((uint)LOBYTE((dataFormat & 0x7f)));
+            _RegUartLCR.Write(LOBYTE(dataFormat & 0x7f));
 
             // Clear FIFO and Reset Rx
             // Reset Tx and Interrupt Level 4

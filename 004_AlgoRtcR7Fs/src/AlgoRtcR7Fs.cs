@@ -292,9 +292,7 @@ namespace AlgoRtcR7Fs
             var storAdapters = new { };
 
             var jsonInfo = new { Count = 1, StorageSignature = storSignature, Adapters = storAdapters };
-            string jsonMsg = JsonConvert.SerializeObject(jsonInfo);
-
-            return jsonMsg;
+            return JsonConvert.SerializeObject(jsonInfo);
         }
     }
 }

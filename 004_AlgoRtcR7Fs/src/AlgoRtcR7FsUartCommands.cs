@@ -556,8 +556,7 @@ namespace AlgoRtcR7Fs
             {
                 chkSum += buf[i];
             }
-            chkSum = (byte)(256 - chkSum);
-            return chkSum;
+            return (byte)(256 - chkSum);
         }
         
         protected void WriteBufferToLogFile(string startText, byte[] buffer, bool headerFirst = false)
